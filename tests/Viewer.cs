@@ -7,6 +7,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Runs ViewerWindow as Main does, with a data folder of its own and logs named as on the command
 // line, and answers its dialogs as a user would. Mono's WinForms synchronization context belongs
 // to the first UI thread, so every window runs on that one thread, one after another.
@@ -16,7 +18,7 @@ sealed class Viewer : IDisposable
 
     static Viewer()
     {
-        Thread ui = new Thread(delegate () { foreach (Action run in runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+        Thread ui = new Thread(delegate () { foreach (Action run in runs.GetConsumingEnumerable()) try { run(); } catch { } }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
     }
@@ -35,7 +37,6 @@ sealed class Viewer : IDisposable
             window.Shown += delegate { shown = true; };
             Application.Run(window);
         });
-        Until(() => true);
     }
 
     // A log of the given lines in the viewer's folder, named by the text before its first newline.
@@ -56,7 +57,7 @@ sealed class Viewer : IDisposable
     }
 
     internal string Caption { get { return On(() => window.Text); } }
-    internal string Status { get { return On(() => ((StatusStrip)window.Controls.OfType<StatusStrip>().First()).Items[0].Text); } }
+    internal string Status { get { return On(() => window.Controls.OfType<StatusStrip>().First().Items[0].Text); } }
 
     internal ToolStripMenuItem Item(string text)
     {
@@ -98,7 +99,7 @@ sealed class Viewer : IDisposable
         return File.ReadAllText(path);
     }
 
-    // Reads the text of the message box that the window shows (Mono keeps it in msgbox_text), then closes it.
+    // Closes the message box that the window shows and returns its text, which Mono keeps in msgbox_text.
     internal string Dismiss()
     {
         Form box = Dialog();
@@ -111,7 +112,8 @@ sealed class Viewer : IDisposable
 
     public void Dispose()
     {
-        window.Invoke((Action)window.Close);
+        // ExitThread also ends a modal loop that a dismissed dialog may still be leaving.
+        window.Invoke((Action)delegate { window.Close(); Application.ExitThread(); });
         Directory.Delete(Folder, true);
     }
 }

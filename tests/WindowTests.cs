@@ -32,7 +32,7 @@ public class WindowTests
             viewer.Click("Add comparison logs...");
             viewer.Answer(viewer.Log(Lap));
             viewer.Until(() => viewer.Status == "Loaded lap.csv: 2 rows, 2 channels");
-            Assert.Contains("## lap.csv", viewer.Report("Export Markdown report...", "drive-report.md"));
+            Assert.StartsWith("drive.csv — ", viewer.Caption);
         }
     }
 

@@ -88,19 +88,19 @@ namespace Microsoft.Web.WebView2.Core
     {
         // Gives the page the part of WebView2's page API that it uses; the bindings are how the
         // page reaches this side.
-        private const string Api = @"(function () {
-  var listeners = [];
+        private const string Api = @"(() => {
+  const listeners = [];
   window.chrome = window.chrome || {};
-  window.chrome.webview = {
-    postMessage: function (m) { window.webviewPost(JSON.stringify(m)); },
-    addEventListener: function (t, f) { if (t == 'message') listeners.push(f); },
-    removeEventListener: function (t, f) { if (listeners.indexOf(f) >= 0) listeners.splice(listeners.indexOf(f), 1); },
-    dispatch: function (data, files) {
-      var e = { data: data, additionalObjects: files.map(function (f) { return { kind: 'file', name: f.name, getFile: function () { return Promise.resolve(f); } }; }) };
-      listeners.slice().forEach(function (f) { f(e); });
+  chrome.webview = {
+    postMessage: m => webviewPost(JSON.stringify(m)),
+    addEventListener: (t, f) => { if (t == 'message') listeners.push(f); },
+    removeEventListener: (t, f) => { if (listeners.includes(f)) listeners.splice(listeners.indexOf(f), 1); },
+    dispatch: (data, files) => {
+      const e = { data, additionalObjects: files.map(f => ({ kind: 'file', name: f.name, getFile: () => Promise.resolve(f) })) };
+      listeners.slice().forEach(f => f(e));
     }
   };
-  window.open = function (u) { window.webviewOpen(String(u)); return null; };
+  window.open = u => { webviewOpen(String(u)); return null; };
 })();";
 
         private readonly Process browser;
@@ -133,10 +133,8 @@ namespace Microsoft.Web.WebView2.Core
             saved = Path.Combine(environment.UserDataFolder, "Downloads");
         }
 
-        /// <summary>
-        /// Starts Chromium headless with the environment's profile, connects to its one page and
-        /// sets the page up; events are raised through post, on the UI thread.
-        /// </summary>
+        // Starts Chromium headless with the environment's profile, connects to its one page and sets
+        // the page up; events are raised through post, on the UI thread.
         internal static async Task<CoreWebView2> Start(CoreWebView2Environment environment, int width, int height, Action<Action> post)
         {
             string profile = environment.UserDataFolder, port = Path.Combine(profile, "DevToolsActivePort");
@@ -175,10 +173,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson, List<object> additionalObjects) { Post(webMessageAsJson, additionalObjects); }
 
-        /// <summary>
-        /// Files reach the page through a file input that Chromium fills; messages are chained so
-        /// that they arrive in the order they were posted.
-        /// </summary>
+        // Files reach the page through a file input that Chromium fills; messages are chained so
+        // that they arrive in the order they were posted.
         private void Post(string data, List<object> handles)
         {
             Task before = posted;
@@ -204,7 +200,9 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Close()
         {
-            try { browser.Kill(); browser.WaitForExit(); } catch (InvalidOperationException) { }
+            // Closed over the protocol, Chromium ends all its processes; killing is the fallback.
+            Send("Browser.close");
+            try { if (!browser.WaitForExit(5000)) browser.Kill(); } catch (InvalidOperationException) { }
             socket.Dispose();
         }
 
@@ -221,8 +219,8 @@ namespace Microsoft.Web.WebView2.Core
             var reply = new TaskCompletionSource<Json>(TaskCreationOptions.RunContinuationsAsynchronously);
             replies[id] = reply;
             byte[] data = Encoding.UTF8.GetBytes(json.Serialize(new { id, method, @params = parameters ?? new { } }));
-            await sending.WaitAsync();
-            try { await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, CancellationToken.None); }
+            await sending.WaitAsync().ConfigureAwait(false);
+            try { await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
             finally { sending.Release(); }
             return await reply.Task;
         }

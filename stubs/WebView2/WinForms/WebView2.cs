@@ -75,8 +75,8 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private void Mouse(string type, MouseEventArgs e)
         {
-            string button = e.Button == MouseButtons.Right ? "right" : e.Button == MouseButtons.Middle ? "middle" : e.Button == MouseButtons.Left ? "left" : "none";
-            if (CoreWebView2 != null) CoreWebView2.Mouse(type, e.X, e.Y, button, e.Delta);
+            // MouseButtons' names, lowercased, are the protocol's: left, middle, right and none.
+            if (CoreWebView2 != null) CoreWebView2.Mouse(type, e.X, e.Y, e.Button.ToString().ToLowerInvariant(), e.Delta);
         }
 
         protected override void Dispose(bool disposing)
