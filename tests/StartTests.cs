@@ -18,7 +18,6 @@ public class StartTests
         using (Process viewer = Process.Start(start)) {
             string page = Path.Combine(data, "Tuna Log Viewer", "viewer.html");
             for (int i = 0; i < 100 && !File.Exists(page); i++) Thread.Sleep(100);
-            Thread.Sleep(500);
             viewer.Kill();
             viewer.WaitForExit();
         }

@@ -9,9 +9,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Runs ViewerWindow as Main does, with a data folder of its own and logs named as on the command
-// line, and answers its dialogs as a user would. Mono's WinForms synchronization context belongs
-// to the first UI thread, so every window runs on that one thread, one after another.
+// Runs ViewerWindow as Main does, with logs named as on the command line, and answers its dialogs.
+// Mono's WinForms synchronization context belongs to the first UI thread, so all windows run there.
 sealed class Viewer : IDisposable
 {
     private static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
