@@ -276,7 +276,7 @@ namespace Microsoft.Web.WebView2.Core
                 break;
             case "Runtime.bindingCalled":
                 if ((string)e["name"] == "webviewPost")
-                    await Raise(a => WebMessageReceived?.Invoke(this, a), new CoreWebView2WebMessageReceivedEventArgs { Message = (string)e["payload"], Source = source });
+                    Raise(a => WebMessageReceived?.Invoke(this, a), new CoreWebView2WebMessageReceivedEventArgs { Message = (string)e["payload"], Source = source });
                 else if (!(await Raise(a => NewWindowRequested?.Invoke(this, a), new CoreWebView2NewWindowRequestedEventArgs())).Handled)
                     Send("Target.createTarget", new { url = (string)e["payload"] });
                 break;

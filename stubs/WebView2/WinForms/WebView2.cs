@@ -18,8 +18,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public WebView2() { }
-
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 != null) return;
