@@ -51,8 +51,8 @@ internal sealed class UpdateClient {
         // Build below zero means fewer than three version parts, so "2.1" is rejected while
         // "2.1.0" passes; bytes must lie in 1..MaxSetupBytes and sha256 must be exactly 64 hex
         // digits.
-        if (r == null || !System.Version.TryParse(r.version, out System.Version ignored) ||
-            ignored.Build < 0 || r.bytes <= 0 || r.bytes > MaxSetupBytes ||
+        if (r == null || !Version.TryParse(r.version, out Version parsed) ||
+            parsed.Build < 0 || r.bytes <= 0 || r.bytes > MaxSetupBytes ||
             r.sha256 == null || !Regex.IsMatch(r.sha256, @"\A[0-9a-fA-F]{64}\z"))
             throw new InvalidDataException("The update information is invalid.");
         return r;
