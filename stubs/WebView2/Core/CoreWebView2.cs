@@ -20,17 +20,16 @@ using Json = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2FileSystemHandlePermission { ReadOnly, ReadWrite }
+    public enum CoreWebView2FileSystemHandlePermission { ReadOnly }
 
     public sealed class CoreWebView2FileSystemHandle { internal string Path; }
 
     public sealed class CoreWebView2Environment
     {
-        // There is no native loader here, so the folder is only kept.
-        internal static string LoaderFolder;
         internal string UserDataFolder;
 
-        public static void SetLoaderDllFolderPath(string folderPath) { LoaderFolder = folderPath; }
+        // There is no native loader here to point at the folder.
+        public static void SetLoaderDllFolderPath(string folderPath) { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
@@ -290,8 +289,8 @@ namespace Microsoft.Web.WebView2.Core
                 if ((string)e["state"] != "completed" || !downloads.TryRemove((string)e["guid"], out started)) break;
                 string temp = Path.Combine(saved, (string)e["guid"]);
                 CoreWebView2DownloadStartingEventArgs result = await started;
-                if (!result.Cancel) File.Delete(result.ResultFilePath);
-                if (!result.Cancel) File.Move(temp, result.ResultFilePath); else File.Delete(temp);
+                if (result.Cancel) File.Delete(temp);
+                else { File.Delete(result.ResultFilePath); File.Move(temp, result.ResultFilePath); }
                 break;
             }
         }

@@ -22,13 +22,13 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 != null) return;
             CoreWebView2 view = await CoreWebView2.Start(environment, Width, Height, action => BeginInvoke(action));
-            view.Frame += Show;
+            view.Frame += ShowFrame;
             CoreWebView2 = view;
             // The window may have been resized while Chromium started.
             await view.Resize(Width, Height);
         }
 
-        private void Show(byte[] png)
+        private void ShowFrame(byte[] png)
         {
             Bitmap next = new Bitmap(new MemoryStream(png));
             try {
