@@ -99,20 +99,21 @@ sealed class Viewer : IDisposable
     }
 
     // Closes the message box that the window shows and returns its text, which Mono keeps in msgbox_text.
+    // The window ignores Close until the box's modal loop has ended and destroyed its handle.
     internal string Dismiss()
     {
         Form box = Dialog();
-        return On(delegate {
-            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+        string text = On(delegate {
             box.Close();
-            return text;
+            return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
         });
+        Until(() => !box.IsHandleCreated);
+        return text;
     }
 
     public void Dispose()
     {
-        // ExitThread also ends a modal loop that a dismissed dialog may still be leaving.
-        window.Invoke((Action)delegate { window.Close(); Application.ExitThread(); });
+        window.Invoke((Action)window.Close);
         Directory.Delete(Folder, true);
     }
 }
